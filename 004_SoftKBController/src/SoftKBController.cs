@@ -193,7 +193,7 @@ namespace SoftKBController
 
                 bool result = false;
                 bool value = false;
-                if (_flipAngleComputeManager.Status == FlipAngleCompute.EFlipStatus.Out)
+                if (_flipAngleComputeManager.Status == FlipAngleCompute.EFlipStatus.LaptopMode)
                 {
                     result = _flipAngleComputeManager.SetKeyboardPTPStatus(!(_flipAngleComputeManager.IsLidClosed));
 

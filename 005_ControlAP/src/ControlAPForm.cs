@@ -78,7 +78,7 @@ namespace ControlAP
                 this.CreateHandle();
                 Register_MONITOR_POWER_ON_CHANGENotifications();
                 initialFinish = true;
-                RunProcessWithAutoRestart("ASUSKBLock", Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\ASUSKBLock.exe");
+                RunProcessWithAutoRestart("ASUSKBLock", Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ASUSKBLock.exe"));
 
                 ShowMessage("Initial end");
             }
@@ -170,7 +170,7 @@ namespace ControlAP
                 if (watchedProcess == null)
                 {
                     ShowMessage("process dose not exist, RunProcess start!!");
-                    watchedProcess = Tools.RunProcess(filePath, "");
+                    watchedProcess = InstallLib.InstallerLauncher.RunProcess(filePath, "");
                 }
                 if (watchedProcess.Handle.ToInt32() != 0)
                 {
@@ -225,7 +225,7 @@ namespace ControlAP
 
                 if (!findProcess)
                 {
-                    Tools.RunProcess(filePath, "");
+                    InstallLib.InstallerLauncher.RunProcess(filePath, "");
                 }
             });
             thread.IsBackground = true;

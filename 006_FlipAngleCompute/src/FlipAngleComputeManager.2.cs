@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Runtime.InteropServices;
 using Windows7.Sensors;
-using Windows7.Location;
 
 namespace FlipAngleCompute
 {
@@ -81,7 +80,7 @@ namespace FlipAngleCompute
         }
 
         //enableKBTP:關閉TP
-        public static bool SetKeyboardPTPStatus(bool enableKBTP,bool canRetry)
+        public static bool SetKeyboardPTPStatus(bool enableKBTP,bool canRetry = true)
         {
             bool result = false;
             var enumdev = HIDDeviceTool.HIDDeviceTool.GetInputReportHIDDevice(InputReportHardwareID);
@@ -149,7 +148,7 @@ namespace FlipAngleCompute
         }
 
         //return true:成功
-        public static bool InitialString(bool canRetry)
+        public static bool InitialString(bool canRetry = true)
         {
             bool result = false;
             var enumdev = HIDDeviceTool.HIDDeviceTool.GetInputReportHIDDevice(InputReportHardwareID);
@@ -410,6 +409,8 @@ namespace FlipAngleCompute
         Tablet,
         BookMode,
         DoNothing,
-        Others
+        Others,
+        LaptopMode,
+        StandMode
     }
 }

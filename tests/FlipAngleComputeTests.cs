@@ -97,7 +97,7 @@ namespace Tests
         public void SetKeyboardPTPStatus_SendsEachStateOnceAfterTheInitialString()
         {
             machine.WriteKeyboard(0, 0, 1);
-            string acme = string.Join(" ", "\u005bACME Tech.Inc.\0".Select(c => ((int)c).ToString("x2")));
+            string acme = "5b 41 43 4d 45 20 54 65 63 68 2e 49 6e 63 2e 00";
             Assert.True(manager.SetKeyboardPTPStatus(true));
             Assert.True(manager.SetKeyboardPTPStatus(true));
             Assert.True(manager.SetKeyboardPTPStatus(false));

@@ -19,7 +19,6 @@ namespace Tests
                 File.Copy(Path.Combine(TestMachine.Bin, file), Path.Combine(folder, file));
             // A short-lived program in ASUSKBLock.exe's place: SetAutoRotation.exe ends at once when given no argument.
             File.Copy(Path.Combine(TestMachine.Bin, "SetAutoRotation.exe"), Path.Combine(folder, "ASUSKBLock.exe"));
-            int starts = 0;
             using (Process host = machine.Start(Path.Combine(folder, "ControlAPHost.exe")))
             {
                 try
@@ -33,9 +32,9 @@ namespace Tests
                     Assert.True(TestMachine.WaitFor(() => Regex.Matches(machine.Read("Log_ControlAP.txt"), "get application exitCode:0").Count >= 2));
 
                     host.StandardInput.WriteLine("0");
-                    Assert.True(TestMachine.WaitFor(() => machine.Read("Log_ControlAP.txt").Contains("resetEvent reset")));
+                    Assert.True(TestMachine.WaitFor(() => Regex.Matches(machine.Read("Log_ControlAP.txt"), "resetEvent reset").Count >= 2));
                     Thread.Sleep(1500);
-                    starts = Regex.Matches(machine.Read("Log_ControlAP.txt"), "RunProcess start").Count;
+                    int starts = Regex.Matches(machine.Read("Log_ControlAP.txt"), "RunProcess start").Count;
                     Thread.Sleep(1500);
                     Assert.Equal(starts, Regex.Matches(machine.Read("Log_ControlAP.txt"), "RunProcess start").Count);
                 }

@@ -25,8 +25,9 @@ static class Machine
     {
         lock (_lockObj)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
-            File.WriteAllText(PathOf(name), value);
+            string path = PathOf(name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, value);
         }
     }
 
@@ -34,8 +35,9 @@ static class Machine
     {
         lock (_lockObj)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
-            File.AppendAllText(PathOf(name), line + "\n");
+            string path = PathOf(name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.AppendAllText(path, line + "\n");
         }
     }
 }

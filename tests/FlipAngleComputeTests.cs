@@ -103,10 +103,11 @@ namespace Tests
             Assert.True(manager.SetKeyboardPTPStatus(false));
             string[] features = machine.Read(TestMachine.Keyboard + ".feature").Split('\n');
             Assert.Equal(4, features.Length);
+            string padding = string.Concat(Enumerable.Repeat(" 00", 13));
             Assert.Equal(acme, features[0]);
-            Assert.StartsWith(TestMachine.KeyboardOn, features[1]);
+            Assert.Equal(TestMachine.KeyboardOn + padding, features[1]);
             Assert.Equal(acme, features[2]);
-            Assert.StartsWith(TestMachine.KeyboardOff, features[3]);
+            Assert.Equal(TestMachine.KeyboardOff + padding, features[3]);
 
             File.Delete(Path.Combine(machine.Folder, TestMachine.Keyboard));
             Assert.False(manager.SetKeyboardPTPStatus(true));

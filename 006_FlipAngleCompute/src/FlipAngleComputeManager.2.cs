@@ -91,7 +91,7 @@ namespace FlipAngleCompute
                 {
                     if (DeviceHandle.ToInt32() != -1)
                     {
-                        byte[] SendBuff = new byte[3];
+                        byte[] SendBuff = new byte[64];
                         SendBuff[0] = 0x5B;
                         if (enableKBTP)
                             SendBuff[1] = 0xB1;

@@ -23,21 +23,23 @@ static class Machine
 
     public static void Write(string name, string value)
     {
-        lock (_lockObj)
-        {
-            string path = PathOf(name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, value);
-        }
+        Save(name, FileMode.Create, value);
     }
 
     public static void AppendLine(string name, string line)
+    {
+        Save(name, FileMode.Append, line + "\n");
+    }
+
+    /// <summary>Writes with the file left open to readers and writers, so that a test reading it meanwhile does not make the write fail.</summary>
+    static void Save(string name, FileMode mode, string text)
     {
         lock (_lockObj)
         {
             string path = PathOf(name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.AppendAllText(path, line + "\n");
+            using (StreamWriter writer = new StreamWriter(new FileStream(path, mode, FileAccess.Write, FileShare.ReadWrite)))
+                writer.Write(text);
         }
     }
 }

@@ -35,10 +35,14 @@ namespace Tests
                 File.Move(path + ".new", path);
         }
 
+        /// <summary>Reads with the file left open to writers, so that a program appending to it meanwhile does not fail.</summary>
         public string Read(string name)
         {
             string path = Path.Combine(Folder, name);
-            return File.Exists(path) ? File.ReadAllText(path).Trim() : "";
+            if (!File.Exists(path))
+                return "";
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Trim();
         }
 
         public string LastFeature()

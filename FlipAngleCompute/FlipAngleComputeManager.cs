@@ -13,7 +13,7 @@ namespace FlipAngleCompute
 {
     public class FlipAngleComputeManager
     {
-        private int _magicNumber = 20;
+        private int _angleWrapMargin = 20;
 
 
         private EFlipStatus _status = EFlipStatus.Others;
@@ -887,9 +887,9 @@ namespace FlipAngleCompute
                     Vector z = new Vector(firY, firZ);
                     double ang = Vector.AngleBetween(new Vector(secY, secZ), z);
                     if (ang < 0) ang += 360;
-                    if (!_isLidClosed && ang <= _magicNumber)
+                    if (!_isLidClosed && ang <= _angleWrapMargin)
                         ang += 360;
-                    else if (_isLidClosed && ang >= (360 - _magicNumber))
+                    else if (_isLidClosed && ang >= (360 - _angleWrapMargin))
                         ang -= 360;
 
                     angleClass.FirX = firX;

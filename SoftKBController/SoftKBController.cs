@@ -30,7 +30,7 @@ namespace SoftKBController
 
         private string machineName = StaticTools.Tools.GetMachineName();
 
-        private bool fixFuckBug = true;
+        private bool fixPortraitAutoRotation = true;
         private static object _lockObj = new object();
 
         const int PBT_APMSUSPEND = 0x0004;
@@ -127,7 +127,7 @@ namespace SoftKBController
                 ShowMessage("Initial start");
                 this.CreateHandle();
                 ShowMessage("IsPortraitPanel result:" + StaticTools.Tools.IsPortraitPanel.ToString());
-                if (StaticTools.Tools.IsPortraitPanel && fixFuckBug)
+                if (StaticTools.Tools.IsPortraitPanel && fixPortraitAutoRotation)
                 {
                     StaticTools.ApplicationLoader.RunProcessByNormal(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\SetAutoRotation.exe", "1", true, true);
                 }
@@ -201,7 +201,7 @@ namespace SoftKBController
 
                     if (continuumStatus == "SlateMode")
                     {
-                        if (StaticTools.Tools.IsPortraitPanel && fixFuckBug)
+                        if (StaticTools.Tools.IsPortraitPanel && fixPortraitAutoRotation)
                         {
                             StaticTools.ApplicationLoader.RunProcessByNormal(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\SetAutoRotation.exe", "0", true, true);
                         }
@@ -241,7 +241,7 @@ namespace SoftKBController
                             ShowMessage("Set ToggleButtons to slate , result:" + isSuccess + " , errorMessage:" + errorMessage);
                         }
 
-                        if (StaticTools.Tools.IsPortraitPanel && fixFuckBug)
+                        if (StaticTools.Tools.IsPortraitPanel && fixPortraitAutoRotation)
                         {
                             StaticTools.ApplicationLoader.RunProcessByNormal(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\SetAutoRotation.exe", "1", true, true);
                         }
@@ -386,7 +386,7 @@ namespace SoftKBController
                     ShowMessage("DockingChange, Set ToggleButtons to slate , result:" + isSuccess + " , errorMessage:" + errorMessage);
                 }
 
-                if (StaticTools.Tools.IsPortraitPanel && fixFuckBug)
+                if (StaticTools.Tools.IsPortraitPanel && fixPortraitAutoRotation)
                 {
                     StaticTools.ApplicationLoader.RunProcessByNormal(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\SetAutoRotation.exe", "1", true, true);
                 }

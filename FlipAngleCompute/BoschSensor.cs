@@ -66,8 +66,6 @@ namespace FlipAngleCompute
                     {
                         if (pair.Key.fmtid.ToString() == sensor_CUSTOM_GUID_DATA)
                         {
-                            string msg = pair.Key.fmtid.ToString() + ", " + pair.Key.pid.ToString();
-
                             if (pair.Key.pid == 7)
                             {
                                 resX = pair.Value.ToString();

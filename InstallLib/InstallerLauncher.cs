@@ -32,17 +32,17 @@ namespace InstallLib
         /// <summary>
         /// 启动进程
         /// </summary>
-        /// <param name="fileNmae">启动进程的文件名</param>
-        /// <param name="obj">启动参数（多个参数以' '隔开）</param>
+        /// <param name="fileName">启动进程的文件名</param>
+        /// <param name="arguments">启动参数（多个参数以' '隔开）</param>
         /// <returns>如果进程没有启动，那么返回值为null，否则为启动进程</returns>
-        public static Process RunProcess(string fileNmae, string obj)
+        public static Process RunProcess(string fileName, string arguments)
         {
             Process proc = null;
             try
             {
                 proc = new Process();
-                proc.StartInfo.FileName = fileNmae;
-                proc.StartInfo.Arguments = obj;
+                proc.StartInfo.FileName = fileName;
+                proc.StartInfo.Arguments = arguments;
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.CreateNoWindow = true;
 
